@@ -1,0 +1,19 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+namespace TALDANIX.Check.Views
+{
+    public class MainWindow : global::Avalonia.Controls.Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent(true);
+        }
+
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml) {
+                AvaloniaXamlLoader.Load(this);
+            }
+        }
+    }
+}

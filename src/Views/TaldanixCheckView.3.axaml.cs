@@ -7,14 +7,12 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Svg.Skia;
 using Avalonia.Threading;
-using TALDANIX.Check.Models.Common;
-using TALDANIX.Check.Models.Server;
-using TALDANIX.Check.Utils;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -23,7 +21,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using static TALDANIX.Check.Utils.TaldanixDnsRequirements;
 using Avalonia.Input;
 
 namespace TALDANIX.Check.Views
@@ -94,11 +91,6 @@ namespace TALDANIX.Check.Views
         internal Border MqttBorder;
         internal StackPanel MqttPanel;
         internal TextBlock Mqtt;
-
-        public TaldanixCheckView()
-        {
-            InitializeComponent();
-        }
 
         #region Layout
 
@@ -171,7 +163,7 @@ namespace TALDANIX.Check.Views
                 [DockPanel.DockProperty] = Dock.Top,
                 Children =
                 {
-                    new Svg(AssetsBaseUri)
+                    new Avalonia.Svg.Skia.Svg(AssetsBaseUri)
                     {
                         Margin = new Thickness(15, 0, 0, 0),
                         Height = 40,
@@ -528,6 +520,15 @@ namespace TALDANIX.Check.Views
                     checksPane
                 }
             };
+
+            // Avalonia registers no name of a control made in code: register each named control in
+            // the view's own name scope, so that FindControl finds it.
+            NameScope nameScope = new NameScope();
+            NameScope.SetNameScope(this, nameScope);
+            foreach (Control named in this.GetLogicalDescendants().OfType<Control>().Where(c => c.Name is not null))
+            {
+                nameScope.Register(named.Name!, named);
+            }
         }
 
         /// <summary>
@@ -821,6 +822,8 @@ namespace TALDANIX.Check.Views
 
         #endregion
 
+#if OLDER_START_FLOW
+        // The older start flow, replaced by the handlers in TaldanixCheckView.axaml.cs.
         private async void OnStartButtonClick(object? sender, RoutedEventArgs args)
         {
             // Ignores clicks while a run is in progress, so two CheckAsync runs never overlap.
@@ -1227,5 +1230,6 @@ namespace TALDANIX.Check.Views
         }
 
         #endregion
+#endif
     }
 }

@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using TALDANIX.Check.Server;
-using Material.Colors;
 using Material.Styles.Controls;
 using System;
 using System.ComponentModel;

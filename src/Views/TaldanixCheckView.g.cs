@@ -5,20 +5,6 @@ using System;
 using System.Linq;
 namespace TALDANIX.Check.Views
 {
-    partial class TaldanixCheckView : global::Avalonia.Controls.UserControl
-    {
-        private static void _InitXaml(global::TALDANIX.Check.Views.TaldanixCheckView rootObject)
-        {
-            if (ac != null)
-            {
-                ac(rootObject);
-                return;
-            }
-            var __xamlIlServiceProviderV3 = global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null);
-            af(__xamlIlServiceProviderV3, rootObject);
-        }
-    }
-    
     public partial class TaldanixCheckView : global::Avalonia.Controls.UserControl, global::System.ComponentModel.INotifyPropertyChanged
     {
         public static async global::System.Threading.Tasks.Task ActivateStartDots(global::Avalonia.Controls.Border border, global::Avalonia.Controls.TextBlock control)

@@ -739,8 +739,8 @@ namespace TALDANIX.Check.Views
             Button startButton = CreateButton(startText, AccentBrush, OnStartButtonClick);
             startButton.Width = 175;
 
-            // Cancel from these bars shows the cancelled failure and refreshes the state flags,
-            // unlike the in-run Cancel Test button.
+            // Cancel from these bars closes the program, unlike the in-run Cancel Test button,
+            // which cancels the run.
             Button cancelButton = CreateButton("Cancel", CancelBrush, ExitButton_Click);
             cancelButton.HorizontalAlignment = HorizontalAlignment.Right;
             cancelButton.Width = 175;

@@ -167,6 +167,12 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
             // follow the newly chosen adapter.
             NetworkConfigHelper = new NetworkConfigHelper(networkInterface.Id);
             NetworkConnectivityChecker = new NetworkConnectivityChecker(networkInterface.Id);
+            // The check list holds the checker's methods, so it is rebuilt with the new checker
+            // once the startup probe has found an adapter.
+            if (checkNetworkAvailableOnStart)
+            {
+                PopulateCheckInfoList();
+            }
 
             SelectedAdapter = selection;
 
@@ -379,7 +385,7 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
         // is shown as Failed.
         control.Text = status is eCheckStatus.Pass ? "   Passed  " : status is eCheckStatus.Warning ? "  Warning " : status is eCheckStatus.Cancelled ? "   Canceled" : status is eCheckStatus.Action ? "    Action Needed   " : "   Failed  ";
         // Action falls through to the last colour, the same one that Failed uses.
-        border.Background = new SolidColorBrush(Color.Parse(status is eCheckStatus.Pass ? "#72581C" : status is eCheckStatus.Warning ? "#235021" : status is eCheckStatus.Cancelled ? "#143064" : "#69151F"));
+        border.Background = new SolidColorBrush(Color.Parse(status is eCheckStatus.Pass ? "#235021" : status is eCheckStatus.Warning ? "#72581C" : status is eCheckStatus.Cancelled ? "#143064" : "#69151F"));
         if (status is eCheckStatus.Pass)
         {
             PassedCount++;
@@ -407,7 +413,7 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
 
     public void AddGetTips(string panelName)
     {
-        var panelControl = this.FindControl<StackPanel>(panelName);
+        var panelControl = this.FindControl<Panel>(panelName);
 
         // The link is named panel name + "Tip". CleanControls finds it through the panel's Name
         // property, so each panel's Name must equal the PanelName used here.

@@ -964,10 +964,9 @@ namespace TALDANIX.Check.Views
                 // two Taldanix servers further down.
                 try { await CheckPingAsync(Servers[0] + ""); DnsResponse.Text = PingResult[0] ? Servers[0] + "" : "Ping Unsuccessful"; }
                 catch (Exception ex) { DnsResponse.Text = ex.Message; }
-                // A return here ends the whole check run, not just this try block, once
-                // IsDnsServersPingSuccessful reports true after the first server, so the later
-                // stages and the result page are not reached in that case.
-                try { if (IsDnsServersPingSuccessful()) { return; } await CheckPingAsync(Servers[1] + ""); DnsResponse.Text = PingResult[1] ? Servers[1] + "" : "Ping Unsuccessful"; }
+                // The second server is pinged only if IsDnsServersPingSuccessful still reports
+                // false after the first.
+                try { if (!IsDnsServersPingSuccessful()) { await CheckPingAsync(Servers[1] + ""); DnsResponse.Text = PingResult[1] ? Servers[1] + "" : "Ping Unsuccessful"; } }
                 catch (Exception ex) { DnsResponse.Text = ex.Message; }
                 // "NA" is the unset marker; it is replaced here so the user sees that no DNS
                 // server is configured.
@@ -1010,7 +1009,7 @@ namespace TALDANIX.Check.Views
                 // still false after the first.
                 try { if (IsTaldanixServerNA()) { return; } await CheckPingAsync(TaldanixServer[0] + ""); TaldanixServersPing.Text = PingResult[2] ? TaldanixServer[0] + "" : "Ping Unsuccessful"; }
                 catch (Exception ex) { TaldanixServersPing.Text = ex.Message; }
-                try { if (IsTaldanixServersPingSuccessful()) { return; } await CheckPingAsync(TaldanixServer[1] + ""); TaldanixServersPing.Text = PingResult[3] ? TaldanixServer[1] + "" : "Ping Unsuccessful"; }
+                try { if (!IsTaldanixServersPingSuccessful()) { await CheckPingAsync(TaldanixServer[1] + ""); TaldanixServersPing.Text = PingResult[3] ? TaldanixServer[1] + "" : "Ping Unsuccessful"; } }
                 catch (Exception ex) { TaldanixServersPing.Text = ex.Message; }
                 bool taldanixServersPingResult = IsTaldanixServersPingSuccessful();
 
@@ -1040,11 +1039,10 @@ namespace TALDANIX.Check.Views
                 bool umtsServerResult = false;
                 if (await CheckTaldanixUmtsPingAsync())
                 {
-                    // When the UMTS ping completes and IsUmtsServersPingSuccessful is true the
-                    // method returns, so a true result here ends the run. Otherwise the stage sets
-                    // no failure return and the run goes on to the Mitm stage either way.
-                    if (IsUmtsServersPingSuccessful()) { return; }
-                    umtsServerResult = true;
+                    // The stage passes when the UMTS ping completes and IsUmtsServersPingSuccessful
+                    // is true. The stage sets no failure return, so the run goes on to the Mitm
+                    // stage either way.
+                    if (IsUmtsServersPingSuccessful()) { umtsServerResult = true; }
                 }
 
                 if (umtsServerResult)
@@ -1073,10 +1071,9 @@ namespace TALDANIX.Check.Views
                 // instead.
                 try { if (IsTaldanixServerNA()) { return; } checkTaldanixMitm = await CheckMitmAsync(TaldanixServer[0] + ""); TaldanixMitm.Text = checkTaldanixMitm ? "Not Detected" : "MITM Warning Detected"; }
                 catch (Exception ex) { TaldanixMitm.Text = ex.Message; }
-                // The same early return as in the ping stage: if IsTaldanixServersPingSuccessful
-                // is true after the first server, the run ends here without reaching the query,
-                // time sync or later stages.
-                try { if (IsTaldanixServersPingSuccessful()) { return; } checkTaldanixMitm = await CheckMitmAsync(TaldanixServer[1] + ""); TaldanixMitm.Text = checkTaldanixMitm ? "Not Detected" : "MITM Warning Detected"; }
+                // As in the ping stage, the second server is tested only if
+                // IsTaldanixServersPingSuccessful is false.
+                try { if (!IsTaldanixServersPingSuccessful()) { checkTaldanixMitm = await CheckMitmAsync(TaldanixServer[1] + ""); TaldanixMitm.Text = checkTaldanixMitm ? "Not Detected" : "MITM Warning Detected"; } }
                 catch (Exception ex) { TaldanixMitm.Text = ex.Message; }
 
                 if (checkTaldanixMitm)
@@ -1103,7 +1100,7 @@ namespace TALDANIX.Check.Views
                 bool taldanixQueryCheckResult = false;
                 try { if (IsTaldanixServerNA()) { return; } taldanixQueryCheckResult = await CheckTaldanixQueryAsync(TaldanixServer[0] + ""); TaldanixQuery.Text = taldanixQueryCheckResult ? "Successful" : "Failed"; }
                 catch (Exception ex) { TaldanixQuery.Text = ex.Message; }
-                try { if (IsTaldanixServersPingSuccessful()) { return; } taldanixQueryCheckResult = await CheckTaldanixQueryAsync(TaldanixServer[1] + ""); TaldanixQuery.Text = taldanixQueryCheckResult ? "Successful" : "Failed"; }
+                try { if (!IsTaldanixServersPingSuccessful()) { taldanixQueryCheckResult = await CheckTaldanixQueryAsync(TaldanixServer[1] + ""); TaldanixQuery.Text = taldanixQueryCheckResult ? "Successful" : "Failed"; } }
                 catch (Exception ex) { TaldanixQuery.Text = ex.Message; }
 
                 if (taldanixQueryCheckResult)

@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TALDANIX.Check.Server;
 using Material.Styles.Controls;
@@ -277,6 +278,8 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
     {
         await FileLogger.WriteAllTextToFile(checkNetworkAvailableOnStart);
 
+        ConnectionQualityProgressUnsubscribe();
+        WhitelistProgressUnsubscribe();
         ChecksPassedFlag = true;
         CheckStarted = false;
         await Task.Delay(1);
@@ -295,6 +298,8 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
         // that has already been saved.
         await FileLogger.WriteAllTextToFile(checkNetworkAvailableOnStart);
 
+        ConnectionQualityProgressUnsubscribe();
+        WhitelistProgressUnsubscribe();
         ChecksFailedFlag = true;
         CheckStarted = false;
         await Task.Delay(1);
@@ -326,15 +331,15 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
     {
         startTime = DateTime.Now;
         Timer = new System.Timers.Timer(1000);
-        // System.Timers.Timer raises Elapsed on a thread-pool thread once per second, with no UI
-        // dispatcher involved.
-        Timer.Elapsed += (sender, e) =>
+        // System.Timers.Timer raises Elapsed on a thread-pool thread once per second; the bound
+        // properties are set on the UI thread.
+        Timer.Elapsed += (sender, e) => Dispatcher.UIThread.Post(() =>
         {
             // The "mm" and "ss" formats take only the minutes and seconds components of the span.
             // For example, 75 s gives "01min 15sec".
             Duration = (DateTime.Now - startTime).ToString(@"mm") + "min " + (DateTime.Now - startTime).ToString(@"ss") + "sec";
             Time = Duration + " ago";
-        };
+        });
         Timer.Start();
     }
 

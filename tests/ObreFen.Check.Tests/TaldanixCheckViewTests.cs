@@ -3,7 +3,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
+using Avalonia.Threading;
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -86,12 +88,17 @@ namespace TALDANIX.Check.Tests
             var shown = new System.Collections.Generic.List<string>();
             whitelist.PropertyChanged += (sender, e) => { if (e.Property == TextBlock.TextProperty) shown.Add((whitelist.Text ?? string.Empty).Trim()); };
 
+            // The bound Time text is changed by the run's one-second timer: on the UI thread only.
+            var timeChanges = new System.Collections.Generic.List<bool>();
+            ((INotifyPropertyChanged)view).PropertyChanged += (sender, e) => { if (e.PropertyName == nameof(view.Time)) timeChanges.Add(Dispatcher.UIThread.CheckAccess()); };
+
             Click(view, "Start");
-            await WaitUntil(() => Text(view, "TaldanixServersPing") != string.Empty);
+            await WaitUntil(() => Text(view, "TaldanixServersPing") != string.Empty && timeChanges.Count > 0);
             Click(view, "Cancel Test");
             await WaitUntil(() => !view.CheckStarted && view.PassedCount == 0);
 
             Assert.Contains("Canceled", shown);
+            Assert.All(timeChanges, Assert.True);
             Assert.All(Rows, row => Assert.Equal(string.Empty, Text(view, row)));
             Assert.Equal(0, view.Progress);
             Assert.False(view.ChecksFailedFlag);

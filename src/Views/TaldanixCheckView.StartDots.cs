@@ -1,117 +1,116 @@
-#pragma warning disable 436 // Compiled Avalonia XAML files can generate conflicts with types forwarded from mscorlib (https://github.com/AvaloniaUI/Avalonia/issues/7196)
-#pragma warning disable 105
-#pragma warning disable 8618, 0105
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
 using System;
+using System.ComponentModel;
 using System.Linq;
+using System.Threading.Tasks;
+using TALDANIX.Check.Common.Enums;
+using TALDANIX.Check.Common.Helpers;
+
 namespace TALDANIX.Check.Views
 {
-    public partial class TaldanixCheckView : global::Avalonia.Controls.UserControl, global::System.ComponentModel.INotifyPropertyChanged
+    public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
     {
-        public static async global::System.Threading.Tasks.Task ActivateStartDots(global::Avalonia.Controls.Border border, global::Avalonia.Controls.TextBlock control)
+        public static async Task ActivateStartDots(Border border, TextBlock control)
         {
+            border.Background = new SolidColorBrush(Color.Parse("#3D3F44"));
+            control.Foreground = new SolidColorBrush(Colors.White);
+            DockPanel? footer = (DockPanel?)border.Child;
+            if(footer != null)
             {
-                border.Background = new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#3D3F44"));
-                control.Foreground = new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Colors.White);
-                global::Avalonia.Controls.DockPanel? grid = (global::Avalonia.Controls.DockPanel?)border.Child;
-                if(grid != null)
+                var dots = new DockPanel()
                 {
-                    var dots = new global::Avalonia.Controls.DockPanel()
+                    HorizontalAlignment = HorizontalAlignment.Right,
+                    Name = "Dots",
+                };
+                dots.Children.Add(new Ellipse()
+                {
+                    Classes = 
                     {
-                        HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right,
-                        Name = "Dots",
-                    };
-                    dots.Children.Add(new global::Avalonia.Controls.Shapes.Ellipse()
+                        "dot1",
+                    },
+                    Fill = new SolidColorBrush(Color.Parse("#E63B3C")),
+                    Width = 4,
+                    Height = 4,
+                    Margin = new Thickness(0,0,3,0),
+                });
+                dots.Children.Add(new Ellipse()
+                {
+                    Classes = 
                     {
-                        Classes = 
-                        {
-                            "dot1",
-                        },
-                        Fill = new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#E63B3C")),
-                        Width = 4,
-                        Height = 4,
-                        Margin = new global::Avalonia.Thickness(0,0,3,0),
-                    });
-                    dots.Children.Add(new global::Avalonia.Controls.Shapes.Ellipse()
+                        "dot2",
+                    },
+                    Fill = new SolidColorBrush(Color.Parse("#E63B3C")),
+                    Width = 4,
+                    Height = 4,
+                    Margin = new Thickness(0,0,3,0),
+                });
+                dots.Children.Add(new Ellipse()
+                {
+                    Classes = 
                     {
-                        Classes = 
-                        {
-                            "dot2",
-                        },
-                        Fill = new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#E63B3C")),
-                        Width = 4,
-                        Height = 4,
-                        Margin = new global::Avalonia.Thickness(0,0,3,0),
-                    });
-                    dots.Children.Add(new global::Avalonia.Controls.Shapes.Ellipse()
-                    {
-                        Classes = 
-                        {
-                            "dot3",
-                        },
-                        Fill = new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#E63B3C")),
-                        Width = 4,
-                        Height = 4,
-                        Margin = new global::Avalonia.Thickness(0,0,3,0),
-                    });
-                    grid.Children.Add(dots);
-                }
-                await global::System.Threading.Tasks.Task.Delay(1);
+                        "dot3",
+                    },
+                    Fill = new SolidColorBrush(Color.Parse("#E63B3C")),
+                    Width = 4,
+                    Height = 4,
+                    Margin = new Thickness(0,0,3,0),
+                });
+                footer.Children.Add(dots);
             }
+            await Task.Delay(1);
         }
-        public async global::System.Threading.Tasks.Task FinishStartDots(global::Avalonia.Controls.Border border, global::Avalonia.Controls.TextBlock control, global::System.String panelName, global::TALDANIX.Check.Common.Enums.eCheckStatus status)
+        public async Task FinishStartDots(Border border, TextBlock control, string panelName, eCheckStatus status)
         {
+            DockPanel? footer = (DockPanel?)border.Child;
+            var oldDotsStack = footer?.Children.FirstOrDefault(c => c.Name == "Dots");
+            if(oldDotsStack != null)
+                footer?.Children.Remove(oldDotsStack);
+            if(status == eCheckStatus.Passed)
             {
-                global::Avalonia.Controls.DockPanel? grid = (global::Avalonia.Controls.DockPanel?)border.Child;
-                var oldDotsStack = grid?.Children.FirstOrDefault(c => c.Name == "Dots");
-                if(oldDotsStack != null)
-                    grid?.Children.Remove(oldDotsStack);
-                {
-                    {
-                        if(status == global::TALDANIX.Check.Common.Enums.eCheckStatus.Passed)
-                        {
-                            control.Text = global::TALDANIX.Check.Common.Helpers.EnumHelper<global::TALDANIX.Check.Common.Enums.eCheckStatus>.GetDescription(global::TALDANIX.Check.Common.Enums.eCheckStatus.Passed);
-                            control.Foreground = new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#809D41"));
-                            border.Background = new global::Avalonia.Media.SolidColorBrush();
-                            this.PassedCount = this.PassedCount + 1;
-                        }else if(status == global::TALDANIX.Check.Common.Enums.eCheckStatus.Failed)
-                        {
-                            control.Text = global::TALDANIX.Check.Common.Helpers.EnumHelper<global::TALDANIX.Check.Common.Enums.eCheckStatus>.GetDescription(global::TALDANIX.Check.Common.Enums.eCheckStatus.Failed);
-                            control.Foreground = new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#E63B3C"));
-                            border.Background = new global::Avalonia.Media.SolidColorBrush();
-                            AddGetTips(panelName);
-                        }else if(status == global::TALDANIX.Check.Common.Enums.eCheckStatus.Warning)
-                        {
-                            control.Text = global::TALDANIX.Check.Common.Helpers.EnumHelper<global::TALDANIX.Check.Common.Enums.eCheckStatus>.GetDescription(global::TALDANIX.Check.Common.Enums.eCheckStatus.Warning);
-                            control.Foreground = new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#EA6311"));
-                            border.Background = new global::Avalonia.Media.SolidColorBrush();
-                            AddGetTips(panelName);
-                            this.WarningCount = this.WarningCount + 1;
-                        }
-                        await global::System.Threading.Tasks.Task.Delay(10);
-                    }
-                }
+                control.Text = EnumHelper<eCheckStatus>.GetDescription(eCheckStatus.Passed);
+                control.Foreground = new SolidColorBrush(Color.Parse("#809D41"));
+                border.Background = new SolidColorBrush();
+                this.PassedCount = this.PassedCount + 1;
+            }else if(status == eCheckStatus.Failed)
+            {
+                control.Text = EnumHelper<eCheckStatus>.GetDescription(eCheckStatus.Failed);
+                control.Foreground = new SolidColorBrush(Color.Parse("#E63B3C"));
+                border.Background = new SolidColorBrush();
+                AddGetTips(panelName);
+            }else if(status == eCheckStatus.Warning)
+            {
+                control.Text = EnumHelper<eCheckStatus>.GetDescription(eCheckStatus.Warning);
+                control.Foreground = new SolidColorBrush(Color.Parse("#EA6311"));
+                border.Background = new SolidColorBrush();
+                AddGetTips(panelName);
+                this.WarningCount = this.WarningCount + 1;
             }
+            await Task.Delay(10);
         }
-        private class DynamicSetters_1
-            { public static void DynamicSetter_1(global::Avalonia.Controls.Image a, Object c) {
-                if(c == global::Avalonia.AvaloniaProperty.UnsetValue)
+        private class ImageSourceSetter
+        {
+            public static void SetSource(Image image, object value)
+            {
+                if(value == AvaloniaProperty.UnsetValue)
                 {
-                    a.SetValue(global::Avalonia.Controls.Image.SourceProperty, global::Avalonia.AvaloniaProperty.UnsetValue);
-                }else if(c is global::Avalonia.Data.IBinding)
+                    image.SetValue(Image.SourceProperty, AvaloniaProperty.UnsetValue);
+                }else if(value is IBinding binding)
                 {
-                    global::Avalonia.Data.IBinding c_ = (global::Avalonia.Data.IBinding)c;
-                    a.Bind(global::Avalonia.Controls.Image.SourceProperty, c_);
-                }else if(c is global::Avalonia.Media.IImage)
+                    image.Bind(Image.SourceProperty, binding);
+                }else if(value is IImage source)
                 {
-                    a.Source = (global::Avalonia.Media.IImage)c;
-                }else if(c == null)
+                    image.Source = source;
+                }else if(value == null)
                 {
-                    a.Source = (global::Avalonia.Media.IImage)c;
+                    image.Source = null;
                 }else
-                    throw new System.InvalidCastException();
-       }}
+                    throw new InvalidCastException();
+            }
+        }
     }
 }
-#pragma warning restore 436 // Compiled Avalonia XAML files can generate conflicts with types forwarded from mscorlib (https://github.com/AvaloniaUI/Avalonia/issues/7196)
-#pragma warning restore 105
-#pragma warning restore 8618, 0105

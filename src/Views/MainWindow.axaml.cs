@@ -2,7 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 namespace TALDANIX.Check.Views
 {
-    public class MainWindow : global::Avalonia.Controls.Window
+    public class MainWindow : Window
     {
         public MainWindow()
         {

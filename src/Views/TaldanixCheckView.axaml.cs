@@ -121,8 +121,8 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
             // Template parts exist only after the control has loaded. The code takes the first
             // Panel inside the first Border to set the row height, and it throws if the template
             // lacks either.
-            var combobox = (Panel)descendants.First(d => d.GetType() == typeof(Border)).GetVisualDescendants().First(c => c.GetType() == typeof(Panel));
-            combobox.Height = 30;
+            var panel = (Panel)descendants.First(d => d.GetType() == typeof(Border)).GetVisualDescendants().First(c => c.GetType() == typeof(Panel));
+            panel.Height = 30;
             // This hides the Material underline of the combo box. First() throws if the template
             // has no MaterialUnderline.
             var material = descendants.First(d => d.GetType() == typeof(MaterialUnderline));
@@ -238,8 +238,8 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
             FileLogger.ClearLogMessages();
 
             await FileLogger.WriteAllTextToFile(checkNetworkAvailableOnStart);
-            var getDesktop = global::Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-            getDesktop?.Shutdown();
+            var desktop = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+            desktop?.Shutdown();
         }
     }
 
@@ -253,10 +253,10 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
         TaldanixNetworkSecurityChecker.WhitelistRateUpdated -= WhitelistProgressUpdate;
     }
 
-    public void WhitelistProgressUpdate(double e)
+    public void WhitelistProgressUpdate(double rate)
     {
         // The checker reports a fraction from 0 to 1. For example, 0.456 is shown as "(46%)".
-        WhitelistProgress = $"({Math.Round(e * 100)}%)";
+        WhitelistProgress = $"({Math.Round(rate * 100)}%)";
     }
 
     public void ConnectionQualityProgressSubscribe()
@@ -269,9 +269,9 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
         NetworkConnectivityChecker.ConnectionQualityRateUpdated -= ConnectionQualityProgressUpdate;
     }
 
-    public void ConnectionQualityProgressUpdate(double e)
+    public void ConnectionQualityProgressUpdate(double rate)
     {
-        ConnectionQualityProgress = $"({Math.Round(e * 100)}%)";
+        ConnectionQualityProgress = $"({Math.Round(rate * 100)}%)";
     }
 
     public async Task ChecksPassed()
@@ -384,7 +384,7 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
         );
     }
 
-    public async Task SetControl(TextBlock control, Border border, TALDANIX.Check.Common.Enums.eCheckStatus status, string panelName)
+    public async Task SetControl(TextBlock control, Border border, eCheckStatus status, string panelName)
     {
         // Action counts toward neither passed nor warning totals. Any status not listed explicitly
         // is shown as Failed.
@@ -538,7 +538,7 @@ public partial class TaldanixCheckView : UserControl, INotifyPropertyChanged
 
     private void ExitButton_Click(object? sender, RoutedEventArgs e)
     {
-        var getDesktop = global::Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-        getDesktop?.Shutdown();
+        var desktop = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+        desktop?.Shutdown();
     }
 }
